@@ -302,11 +302,12 @@ namespace RoR2
     {
         private readonly Dictionary<string, string> stringsByToken = new Dictionary<string, string>();
 
+        public string name;
         public static Language currentLanguage { get; private set; }
 
         public static void SetCurrentLanguage(string languageName)
         {
-            var language = new Language();
+            var language = new Language { name = languageName };
             language.LoadStrings();
             currentLanguage = language;
         }
