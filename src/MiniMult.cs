@@ -527,7 +527,7 @@ namespace MiniMult
         {
             base.ModifyProjectile(ref fireProjectileInfo);
             // The projectile stuns for 1 s and is tagged as secondary-skill damage.
-            DamageTypeCombo damageType = (DamageTypeCombo)DamageType.Stun1s;
+            DamageTypeCombo damageType = DamageType.Stun1s;
             damageType.damageSource = DamageSource.Secondary;
             fireProjectileInfo.damageTypeOverride = damageType;
         }
@@ -547,7 +547,7 @@ namespace MiniMult
                 // Only the authority picks the next state. launch is null when FireProjectile
                 // never ran or took the Mini MUL-T path, and then the plain recover state follows
                 // instead.
-                outer.SetNextState(launch != null ? (EntityState)launch : new Toolbot.RecoverAimStunDrone());
+                outer.SetNextState(launch != null ? launch : new Toolbot.RecoverAimStunDrone());
             }
             Util.PlaySound(Toolbot.AimStunDrone.exitSoundString, base.gameObject);
         }
